@@ -1,0 +1,15 @@
+using System.Text.Json;
+using System.Net.Http;
+
+namespace DomeSim.App.Services;
+
+/// <summary>
+/// Connection state of a device client.
+/// </summary>
+public enum ConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Faulted,
+}
