@@ -15,11 +15,11 @@ public sealed class AlpacaDeviceClient
         _baseUrl = $"http://{host}:{port}/api/v1/{deviceType.ToLowerInvariant()}/{deviceNumber}/";
 
     /// <summary>GETs a member and returns its Value.</summary>
-    public async Task<JsonElement> GetAsync(string member, CancellationToken cancel = default)
+    public async Task<JsonElement> GetAsync(string member)
     {
         string url = $"{_baseUrl}{member}?ClientID={ClientId}&ClientTransactionID={NextTransaction()}";
-        using HttpResponseMessage response = await Http.GetAsync(url, cancel);
-        return await ReadValueAsync(response, cancel);
+        using HttpResponseMessage response = await Http.GetAsync(url);
+        return await ReadValueAsync(response);
     }
 
     /// <summary>PUTs a member with form fields, e.g. ("Connected", "true").</summary>
@@ -31,16 +31,16 @@ public sealed class AlpacaDeviceClient
             ["ClientTransactionID"] = NextTransaction().ToString(),
         });
         using HttpResponseMessage response = await Http.PutAsync(_baseUrl + member, new FormUrlEncodedContent(form));
-        await ReadValueAsync(response, default);
+        await ReadValueAsync(response);
     }
 
     private static int NextTransaction() => Interlocked.Increment(ref _transaction);
 
     /// <summary>The Value of an Alpaca reply; throws with the device's message when ErrorNumber is not 0.</summary>
-    internal static async Task<JsonElement> ReadValueAsync(HttpResponseMessage response, CancellationToken cancel)
+    internal static async Task<JsonElement> ReadValueAsync(HttpResponseMessage response)
     {
         response.EnsureSuccessStatusCode();
-        using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancel));
+        using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         JsonElement root = reply.RootElement;
         if (root.TryGetProperty("ErrorNumber", out JsonElement error) && error.GetInt32() != 0)
             throw new InvalidOperationException(root.GetProperty("ErrorMessage").GetString());

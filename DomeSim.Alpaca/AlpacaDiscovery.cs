@@ -8,8 +8,8 @@ namespace DomeSim.Alpaca;
 /// <summary>Finds Alpaca servers by the UDP discovery protocol and reads their configured devices.</summary>
 public static class AlpacaDiscovery
 {
-    /// <summary>The port Alpaca servers listen on for discovery.</summary>
-    public const int DiscoveryPort = 32227;
+    // The port Alpaca servers listen on for discovery.
+    private const int DiscoveryPort = 32227;
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(5) };
 
@@ -43,7 +43,7 @@ public static class AlpacaDiscovery
             {
                 using HttpResponseMessage response = await Http.GetAsync(
                     $"http://{server.Address}:{server.Port}/management/v1/configureddevices");
-                JsonElement list = await AlpacaDeviceClient.ReadValueAsync(response, default);
+                JsonElement list = await AlpacaDeviceClient.ReadValueAsync(response);
                 servers.Add(new AlpacaServer(server.Address, server.Port,
                     list.Deserialize<List<AlpacaDeviceInfo>>() ?? new List<AlpacaDeviceInfo>()));
             }
