@@ -639,10 +639,10 @@ public sealed class MainViewModel : ObservableObject
             TelescopeSection.OfferDiscovered(servers);
             // The total counts only dome and telescope candidates, so servers that answered
             // without matching devices still produce the "none found" message.
-            int total = DomeSection.Candidates.Count + TelescopeSection.Candidates.Count;
+            int total = DomeSection.Devices.Count() + TelescopeSection.Devices.Count();
             DiscoveryStatus = total == 0
                 ? $"No dome or telescope devices found. {servers.Count} server(s) answered."
-                : $"Found {DomeSection.Candidates.Count} dome and {TelescopeSection.Candidates.Count} " +
+                : $"Found {DomeSection.Devices.Count()} dome and {TelescopeSection.Devices.Count()} " +
                   $"telescope device(s) on {servers.Count} server(s).";
         }
         catch (Exception ex)

@@ -1,5 +1,6 @@
 // STAND-IN: an ASCOM Alpaca server with one dome (#0) and one telescope (#0), since no real devices
-// can be had here. It answers discovery and serves the members DomeSim reads, on 127.0.0.1 only.
+// can be had here. It answers discovery (broadcast too) and serves the members DomeSim reads, on any
+// of this machine's addresses or names.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -8,7 +9,7 @@ using System.Text.Json;
 
 namespace DomeSim.Stubs.AlpacaDevices;
 
-/// <summary>A loopback Alpaca server holding the state of a dome and a telescope.</summary>
+/// <summary>An Alpaca server holding the state of a dome and a telescope.</summary>
 public sealed class AlpacaDeviceStub : IDisposable
 {
     private static readonly string[] ShutterNames = { "Open", "Closed", "Opening", "Closing", "Error" };
@@ -45,9 +46,9 @@ public sealed class AlpacaDeviceStub : IDisposable
                 ["sideofpier"] = pier == "East" ? 0 : pier == "West" ? 1 : -1,
             },
         };
-        _http.Prefixes.Add($"http://127.0.0.1:{Port}/");
+        _http.Prefixes.Add($"http://*:{Port}/");
         _http.Start();
-        _discovery = new UdpClient(new IPEndPoint(IPAddress.Loopback, 32227));
+        _discovery = new UdpClient(new IPEndPoint(IPAddress.Any, 32227));
         _ = ServeHttpAsync();
         _ = AnswerDiscoveryAsync();
     }

@@ -1,5 +1,5 @@
 using DomeSim.Stubs.AlpacaDevices;
 
 using var stub = new AlpacaDeviceStub(args);
-Console.WriteLine($"Stand-in Alpaca dome #0 and telescope #0 on http://127.0.0.1:{stub.Port}, discovery on 127.0.0.1:32227. Ctrl+C stops.");
+Console.WriteLine($"Stand-in Alpaca dome #0 and telescope #0 on http://localhost:{stub.Port} (any address), discovery on UDP 32227 (broadcast too). Ctrl+C stops.");
 await Task.Delay(Timeout.Infinite);

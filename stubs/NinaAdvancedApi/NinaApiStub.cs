@@ -1,5 +1,6 @@
 // STAND-IN: N.I.N.A. with its Advanced API plugin, which cannot be had here. It serves the active
-// profile from a JSON file on 127.0.0.1 only, wrapped as the Advanced API wraps its replies.
+// profile from a JSON file on any of this machine's addresses or names, wrapped as the Advanced API
+// wraps its replies.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -7,17 +8,17 @@ using System.Text.Json.Nodes;
 
 namespace DomeSim.Stubs.NinaAdvancedApi;
 
-/// <summary>A loopback server answering GET /v2/api/profile/show?active=true from a profile file.</summary>
+/// <summary>A server answering GET /v2/api/profile/show?active=true from a profile file.</summary>
 public sealed class NinaApiStub : IDisposable
 {
     private readonly HttpListener _http = new();
     private readonly string _profilePath;
 
-    /// <summary>Starts serving <paramref name="profilePath"/> on 127.0.0.1:<paramref name="port"/>.</summary>
+    /// <summary>Starts serving <paramref name="profilePath"/> on <paramref name="port"/>.</summary>
     public NinaApiStub(int port, string profilePath)
     {
         _profilePath = profilePath;
-        _http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _http.Prefixes.Add($"http://*:{port}/");
         _http.Start();
         _ = ServeAsync();
     }

@@ -4,5 +4,5 @@ using DomeSim.Stubs.NinaAdvancedApi;
 string profile = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "profile.json");
 int port = args.Length > 1 ? int.Parse(args[1]) : 1888;
 using var stub = new NinaApiStub(port, profile);
-Console.WriteLine($"Stand-in N.I.N.A. Advanced API on http://127.0.0.1:{port}/v2/api/profile/show?active=true serving {profile}. Ctrl+C stops.");
+Console.WriteLine($"Stand-in N.I.N.A. Advanced API on http://localhost:{port}/v2/api/profile/show?active=true (any address) serving {profile}. Ctrl+C stops.");
 await Task.Delay(Timeout.Infinite);
