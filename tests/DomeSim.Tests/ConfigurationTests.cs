@@ -71,6 +71,7 @@ public class ConfigurationTests
         int raised = 0;
         config.DescendantChanged += (_, _) => raised++;
         config.Optics[0].ApertureMm = 80.0;
+        config.Optics[0].ApertureMm = 80.0; // unchanged: no event
         Assert.Equal(1, raised);
         var added = new OpticConfig();
         config.Optics.Add(added);

@@ -1,4 +1,3 @@
-using DomeSim.Core.Configuration;
 using DomeSim.Core.Numerics;
 
 namespace DomeSim.Tests;
@@ -29,17 +28,5 @@ public class NumericsTests
         Assert.Equal(dec, dec2, 9);
         // East of the meridian (negative hour angle) is east in azimuth.
         if (lat > 0 && alt > 0) Assert.Equal(ha < 0, az < 180.0);
-    }
-
-    [Fact]
-    public void ChildChangeReachesOwner()
-    {
-        var config = new ObservatoryConfig();
-        int raised = 0;
-        config.DescendantChanged += (_, _) => raised++;
-        config.Dome.Style.LineWidth = 3.0;
-        config.Site.LatitudeDeg = -20.0;
-        config.Site.LatitudeDeg = -20.0;
-        Assert.Equal(2, raised);
     }
 }
