@@ -738,7 +738,10 @@ public sealed class MainViewModel : ObservableObject
         set => Set(ref _configPath, value);
     }
 
-    private static ObservatoryConfig LoadOrCreateConfig()
+    /// <summary>Why the saved configuration could not be read at startup; null when it was, or once one is saved or opened.</summary>
+    public string? ConfigLoadError { get; private set; }
+
+    private ObservatoryConfig LoadOrCreateConfig()
     {
         try
         {
@@ -747,9 +750,11 @@ public sealed class MainViewModel : ObservableObject
             if (File.Exists(DefaultConfigPath))
                 return ObservatoryConfig.Load(DefaultConfigPath);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // A damaged file should not stop the app from starting; the user can load or reset.
+            // The window shows why, and shutdown leaves the file alone until the user saves.
+            ConfigLoadError = ex.Message;
         }
         return ObservatoryConfig.CreateDefault();
     }
@@ -761,6 +766,7 @@ public sealed class MainViewModel : ObservableObject
         // ConfigPath is updated only after Save returns, so a failed write leaves it pointing at
         // the previous file.
         ConfigPath = target;
+        ConfigLoadError = null;
         return target;
     }
 
@@ -776,6 +782,7 @@ public sealed class MainViewModel : ObservableObject
         Config.CopyFrom(loaded);
         Config.DescendantChanged += OnModelChanged;
         ConfigPath = path;
+        ConfigLoadError = null;
         SelectedOptic = Config.Optics.FirstOrDefault();
         InvalidateScene();
         Raise(nameof(Config));
@@ -795,10 +802,12 @@ public sealed class MainViewModel : ObservableObject
     public async Task ShutdownAsync()
     {
         // The clock is stopped first so no tick touches state while connections are disposed. Both
-        // saves swallow errors so shutdown always reaches disposal.
+        // saves swallow errors so shutdown always reaches disposal. A configuration file that could
+        // not be read at startup is not saved over, so its content is not lost.
         _clock.Stop();
         SaveDevicesNow();
-        try { SaveConfig(); } catch (Exception) { }
+        if (ConfigLoadError is null)
+            try { SaveConfig(); } catch (Exception) { }
         await Dome.DisposeAsync();
         await Telescope.DisposeAsync();
     }

@@ -39,6 +39,9 @@ public partial class MainWindow : Window
         Loaded += async (_, _) =>
         {
             _vm.ApplyViewPreset(ViewPreset.Isometric);
+            if (_vm.ConfigLoadError is not null)
+                MessageBox.Show(this, _vm.ConfigLoadError + "\n\nDefaults are shown; the file is kept as it is until you save.",
+                    "Could not open the saved configuration", MessageBoxButton.OK, MessageBoxImage.Warning);
             // The Loaded handler is async void, so an exception from AutoConnectAsync is rethrown
             // on the dispatcher and reaches the application-wide handler.
             await _vm.AutoConnectAsync();
