@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using DomeSim.Core.Geometry;
-using DomeSim.Core.Numerics;
 using SkiaSharp;
 using Input = System.Windows.Input;
 

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Net.Http;
-
 namespace DomeSim.App.Services;
 
 /// <summary>

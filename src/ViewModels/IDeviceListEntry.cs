@@ -1,7 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Windows.Threading;
-using DomeSim.App.Services;
-
 namespace DomeSim.App.ViewModels;
 
 /// <summary>

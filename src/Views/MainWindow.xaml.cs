@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Navigation;
 using DomeSim.App.Rendering;
 using DomeSim.App.ViewModels;
-using DomeSim.Core.Geometry;
 using Microsoft.Win32;
 
 namespace DomeSim.App.Views;
