@@ -408,24 +408,24 @@ public sealed class MainViewModel : ObservableObject
             }
 
             // A clipped beam still gets part of its aperture rim past the shutter edge.
-            IReadOnlyList<OpticAperture> effective = sol.ObstructedOptics;
+            IReadOnlyList<OpticAperture> obstructed = sol.ObstructedOptics;
             // Up to two names are joined with "and"; with three or more, only the first is named.
             // For example, four optics give "A and 3 others".
-            string names = effective.Count <= 2
-                ? string.Join(" and ", effective.Select(b => b.Name))
-                : $"{effective[0].Name} and {effective.Count - 1} others";
-            string verb = effective.Count == 1 ? "is" : "are";
-            if (effective.All(a => a.Clearance == BeamClearance.Clipped))
+            string names = obstructed.Count <= 2
+                ? string.Join(" and ", obstructed.Select(b => b.Name))
+                : $"{obstructed[0].Name} and {obstructed.Count - 1} others";
+            string verb = obstructed.Count == 1 ? "is" : "are";
+            if (obstructed.All(a => a.Clearance == BeamClearance.Clipped))
             {
                 // The worst case is reported, so the text shows the smallest share of rim clearing
                 // among the clipped optics. For example, 0.4 is shown as "40 %".
-                double onlyEdge = effective.Min(a => a.Analysis.ClearRimFraction);
-                return $"{names} {verb} clipped by the shutter edge ({onlyEdge:P0} of the aperture rim clears). " +
+                double leastClearRim = obstructed.Min(a => a.Analysis.ClearRimFraction);
+                return $"{names} {verb} clipped by the shutter edge ({leastClearRim:P0} of the aperture rim clears). " +
                        $"Slew dome to {sol.RequiredDomeAzimuthDeg:000.0}° " +
                        $"(error {sol.DomeAzimuthErrorDeg:+0.0;-0.0}°).";
             }
 
-            string reason = DescribeBlockage(sol, effective);
+            string reason = DescribeBlockage(sol, obstructed);
             return $"{names} {verb} obstructed ({reason}). " +
                    $"Slew dome to {sol.RequiredDomeAzimuthDeg:000.0}° " +
                    $"(error {sol.DomeAzimuthErrorDeg:+0.0;-0.0}°).";
@@ -568,8 +568,8 @@ public sealed class MainViewModel : ObservableObject
         if (optic is null || optic.Preset == MountingPreset.Custom) return;
 
         // The carrier is another optic, preferably a top-level one.
-        var topLevel = Config.Optics.Where(o => o.Id != optic.Id).ToList();
-        OpticConfig? carrier = topLevel.FirstOrDefault(o => o.ParentId is null) ?? topLevel.FirstOrDefault();
+        var others = Config.Optics.Where(o => o.Id != optic.Id).ToList();
+        OpticConfig? carrier = others.FirstOrDefault(o => o.ParentId is null) ?? others.FirstOrDefault();
         double selfHalf = optic.MaxDiameterMm / 2.0;
         double carrierHalf = (carrier?.MaxDiameterMm ?? 0.0) / 2.0;
 
